@@ -48,6 +48,8 @@ namespace ResinCollector
 
 		public static AssetBundle _resinBundle;
 		public static GameObject _resinCollector;
+		// Held here, since a watcher that nothing references is collected and stops raising events.
+		private static FileSystemWatcher _watcher;
 
 		/// <summary>
 		/// Binds a config entry and registers it with ServerSync; the description gains a synced or
@@ -72,7 +74,7 @@ namespace ResinCollector
 		{
 			// Watches only this plugin's config file; events are marshalled to the Unity main
 			// thread so Reload runs where config callbacks are safe to touch game objects.
-			FileSystemWatcher _watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, configFileName);
+			_watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, configFileName);
 			_watcher.Changed += OnConfigChanged;
 			_watcher.Created += OnConfigChanged;
 			_watcher.Renamed += OnConfigChanged;
@@ -452,5 +454,14 @@ namespace ResinCollector
 
 			return response;
 		}
+	}
+
+	/// <summary>
+	/// An on/off switch for config entries.
+	/// </summary>
+	public enum Toggle
+	{
+		On = 1,
+		Off = 0
 	}
 }
