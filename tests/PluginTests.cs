@@ -15,9 +15,7 @@ namespace ResinCollector.Tests
 		public Game()
 		{
 			Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "resincollector-tests-" + Guid.NewGuid().ToString("N"));
-			GameHost.Boot();
-			new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-			GameHost.LoadMainScene();
+			Program.Start();
 		}
 	}
 
