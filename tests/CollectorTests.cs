@@ -108,6 +108,12 @@ namespace ResinCollector.Tests
 				Assert.Equal((90f, 50), (live.m_secPerUnit, live.m_maxResin));
 				ResinCollector placed = Place();
 				Assert.Equal((90f, 50), (placed.m_secPerUnit, placed.m_maxResin));
+
+				var log = new StringWriter();
+				Console.SetOut(log);
+				File.WriteAllText(path, original.Replace("Duration = 60", "Duration = soon"));
+				WaitForReload(() => log.ToString().Contains("[Error  :ResinCollector] There was an issue loading your seltetor.ResinCollector.cfg"));
+				Assert.Contains("[Error  :ResinCollector] Please check your config entries", log.ToString());
 			}
 			finally
 			{
