@@ -170,6 +170,8 @@ namespace ResinCollector
 		private Piece m_piece;
 		private TreeBase m_treeBase;
 		private bool m_connected;
+		internal EventHandler m_secPerUnitChanged;
+		internal EventHandler m_maxResinChanged;
 
 
 		[Header("Texts")]
@@ -205,6 +207,13 @@ namespace ResinCollector
 			// A random start of 0 to 2 seconds spreads ticks of many collectors across frames;
 			// after that it ticks every 5 seconds.
 			InvokeRepeating("UpdateTicks", UnityEngine.Random.Range(0f, 2f), 5f);
+		}
+
+		// The config handlers are removed with the instance, so unloaded collectors are not kept.
+		void OnDestroy()
+		{
+			Plugin._secPerUnit.SettingChanged -= m_secPerUnitChanged;
+			Plugin._maxResin.SettingChanged -= m_maxResinChanged;
 		}
 
 		public string GetHoverText()

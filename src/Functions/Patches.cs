@@ -136,20 +136,21 @@ namespace ResinCollector.Functions
     {
         public static void Postfix(ref float ___m_secPerUnit, ref int ___m_maxResin, ResinCollector __instance)
         {
-            // Each instance adds handlers that are never removed, so they also fire for destroyed
-            // instances.
-            Plugin._secPerUnit.SettingChanged += (_, __) =>
+            // Each instance adds handlers that its OnDestroy removes.
+            __instance.m_secPerUnitChanged = (_, __) =>
             {
                 __instance.m_secPerUnit = Plugin._secPerUnit.Value;
             };
+            Plugin._secPerUnit.SettingChanged += __instance.m_secPerUnitChanged;
 
             ___m_secPerUnit = Plugin._secPerUnit.Value;
 
 
-            Plugin._maxResin.SettingChanged += (_, __) =>
+            __instance.m_maxResinChanged = (_, __) =>
             {
                 __instance.m_maxResin = Plugin._maxResin.Value;
             };
+            Plugin._maxResin.SettingChanged += __instance.m_maxResinChanged;
 
             ___m_maxResin = Plugin._maxResin.Value;
         }
