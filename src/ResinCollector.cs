@@ -337,17 +337,17 @@ namespace ResinCollector
 		/// </summary>
 		private float GetTimeSinceLastUpdate()
 		{
-			DateTime time = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks));
-			DateTime time2 = ZNet.instance.GetTime();
-			TimeSpan timeSpan = time2 - time;
-			m_nview.GetZDO().Set(ZDOVars.s_lastTime, time2.Ticks);
-			double num = timeSpan.TotalSeconds;
-			if (num < 0.0)
+			DateTime lastTime = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks));
+			DateTime now = ZNet.instance.GetTime();
+			TimeSpan timeSpan = now - lastTime;
+			m_nview.GetZDO().Set(ZDOVars.s_lastTime, now.Ticks);
+			double seconds = timeSpan.TotalSeconds;
+			if (seconds < 0.0)
 			{
-				num = 0.0;
+				seconds = 0.0;
 			}
 
-			return (float)num;
+			return (float)seconds;
 		}
 
 		public void ResetLevel()
@@ -355,10 +355,10 @@ namespace ResinCollector
 			m_nview.GetZDO().Set(ZDOVars.s_level, 0, false);
 		}
 
-		public void IncreaseLevel(int i)
+		public void IncreaseLevel(int amount)
 		{
 			int level = GetLevel();
-			level += i;
+			level += amount;
 			level = Mathf.Clamp(level, 0, m_maxResin);
 			m_nview.GetZDO().Set(ZDOVars.s_level, level, false);
 		}
@@ -380,10 +380,10 @@ namespace ResinCollector
 			if (CheckBiome() && !m_treeBase && !m_connected)
 			{
 
-				Collider[] array = Physics.OverlapSphere(transform.position, 0.2f);
-				for (int i = 0; i < array.Length; i++)
+				Collider[] colliders = Physics.OverlapSphere(transform.position, 0.2f);
+				for (int i = 0; i < colliders.Length; i++)
 				{
-					TreeBase treeBase = array[i].GetComponentInParent<TreeBase>();
+					TreeBase treeBase = colliders[i].GetComponentInParent<TreeBase>();
 					if (!(treeBase == null))
 					{
 						m_treeBase = treeBase;
@@ -397,21 +397,21 @@ namespace ResinCollector
 			{			
 				// Time is consumed even when full or unconnected, so it does not build up and pour
 				// out once the collector becomes able to fill again.
-				float num = GetTimeSinceLastUpdate();
+				float elapsed = GetTimeSinceLastUpdate();
 
 				if (GetLevel() < m_maxResin && m_treeBase)
 				{
-					float num2 = m_nview.GetZDO().GetFloat(ZDOVars.s_product, 0f);
-					num2 += num;
+					float product = m_nview.GetZDO().GetFloat(ZDOVars.s_product, 0f);
+					product += elapsed;
 					// Whole units are credited and the remainder is dropped: with 60 s per unit
 					// and 150 s accumulated, level rises by 2 and the extra 30 s is lost.
-					if (num2 > m_secPerUnit)
+					if (product > m_secPerUnit)
 					{
-						int level = (int)(num2 / m_secPerUnit);
-						IncreaseLevel(level);
-						num2 = 0f;
+						int units = (int)(product / m_secPerUnit);
+						IncreaseLevel(units);
+						product = 0f;
 					}
-					m_nview.GetZDO().Set(ZDOVars.s_product, num2);
+					m_nview.GetZDO().Set(ZDOVars.s_product, product);
 				}
 			}
 
@@ -428,8 +428,8 @@ namespace ResinCollector
 			int level = GetLevel();
 
 			// The collecting effect shows only while there is room and a tree is attached.
-			bool leftEffect = level < m_maxResin && m_treeBase;
-			m_enabledObject.SetActive(leftEffect);
+			bool collecting = level < m_maxResin && m_treeBase;
+			m_enabledObject.SetActive(collecting);
 			m_notEmpty.SetActive(level > 0);
 		}
 
@@ -453,13 +453,13 @@ namespace ResinCollector
 				return response;
 			}
 
-			float num = m_nview.GetZDO().GetFloat(ZDOVars.s_product, 0f);
-			float num2 = m_secPerUnit - num;
+			float product = m_nview.GetZDO().GetFloat(ZDOVars.s_product, 0f);
+			float remaining = m_secPerUnit - product;
 			// Remaining seconds are truncated to whole seconds before splitting: 125.7 becomes
 			// 02:05.
-			int num3 = Mathf.FloorToInt((int)num2 / 60);
-			int num4 = Mathf.FloorToInt((int)num2 % 60);
-			response = string.Format("( {0:00}:{1:00} )", num3, num4);
+			int minutes = Mathf.FloorToInt((int)remaining / 60);
+			int seconds = Mathf.FloorToInt((int)remaining % 60);
+			response = string.Format("( {0:00}:{1:00} )", minutes, seconds);
 
 			return response;
 		}
