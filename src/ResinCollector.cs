@@ -90,7 +90,7 @@ namespace ResinCollector
 			if (!File.Exists(configFileFullPath)) return;
 			try
 			{
-				Logging.LogDebug($"OnConfigChanged called..");
+				Logging.LogDebug("OnConfigChanged called..");
 				base.Config.Reload();
 			}
 			catch
@@ -108,7 +108,7 @@ namespace ResinCollector
 
 			// Adds the component only if the bundled prefab lacks it, so a prefab that already
 			// carries one keeps its serialized values.
-			if (!(bool)_resinCollector.GetComponent<ResinCollector>())
+			if (!_resinCollector.GetComponent<ResinCollector>())
 			{
 				_resinCollector.AddComponent<ResinCollector>();
 			}
@@ -202,8 +202,8 @@ namespace ResinCollector
 				m_nview.GetZDO().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks);
 			}
 
-			m_nview.Register("RPC_Extract", new Action<long>(RPC_Extract));
-			m_nview.Register("RPC_UpdateEffects", new Action<long>(RPC_UpdateEffects));
+			m_nview.Register("RPC_Extract", RPC_Extract);
+			m_nview.Register("RPC_UpdateEffects", RPC_UpdateEffects);
 			// A random start of 0 to 2 seconds spreads ticks of many collectors across frames;
 			// after that it ticks every 5 seconds.
 			InvokeRepeating("UpdateTicks", UnityEngine.Random.Range(0f, 2f), 5f);
@@ -301,7 +301,7 @@ namespace ResinCollector
 
 		public void Extract()
 		{
-			m_nview.InvokeRPC("RPC_Extract", Array.Empty<object>());
+			m_nview.InvokeRPC("RPC_Extract");
 		}
 
 		/// <summary>
@@ -328,7 +328,7 @@ namespace ResinCollector
 
 			// Broadcast so every client refreshes its visuals right away instead of waiting for
 			// its next tick.
-			m_nview.InvokeRPC(ZNetView.Everybody, "RPC_UpdateEffects", Array.Empty<object>());
+			m_nview.InvokeRPC(ZNetView.Everybody, "RPC_UpdateEffects");
 		}
 
 		/// <summary>
@@ -384,7 +384,7 @@ namespace ResinCollector
 				for (int i = 0; i < colliders.Length; i++)
 				{
 					TreeBase treeBase = colliders[i].GetComponentInParent<TreeBase>();
-					if (!(treeBase == null))
+					if (treeBase != null)
 					{
 						m_treeBase = treeBase;
 						m_connected = true;

@@ -196,7 +196,7 @@ public class Patches
         if (__instance == null) return;
         // Scenes whose prefab list is empty are skipped, so setup runs only when game prefabs
         // exist.
-        if (!(__instance.m_prefabs is { Count: > 0 } prefabs)) return;
+        if (!(__instance.m_prefabs is { Count: > 0 })) return;
 
         CollectorSetup.Init(__instance);
         RegisterEffects.Init(__instance);
