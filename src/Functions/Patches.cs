@@ -122,11 +122,11 @@ namespace ResinCollector.Functions
             var sfx_wood_destroyed = Plugin._resinBundle.LoadAsset<GameObject>("brc_sfx_wood_destroyed");
             zScene.AddClonedObject(sfx_wood_destroyed, true);
 
-            var vfx_pbeehive = Plugin._resinBundle.LoadAsset<GameObject>("brc_vfx_Place_beehive");
-            zScene.AddClonedObject(vfx_pbeehive, true);
+            var vfx_place_beehive = Plugin._resinBundle.LoadAsset<GameObject>("brc_vfx_Place_beehive");
+            zScene.AddClonedObject(vfx_place_beehive, true);
 
-            var sfx_woodpartical = Plugin._resinBundle.LoadAsset<GameObject>("brc_vfx_SawDust");
-            zScene.AddClonedObject(sfx_woodpartical, true);
+            var vfx_sawdust = Plugin._resinBundle.LoadAsset<GameObject>("brc_vfx_SawDust");
+            zScene.AddClonedObject(vfx_sawdust, true);
 
         }
     }
@@ -171,10 +171,10 @@ public static class SwapShader
             {
                 if (material == null) continue;
 
-                string replacementName = material.shader.name;
+                string shaderName = material.shader.name;
                 // The shader is swapped for the game's own shader of the same name, because a
                 // shader bundled in the asset does not render like the loaded one.
-                if (replacementName == "Custom/Piece")
+                if (shaderName == "Custom/Piece")
                 {
                     material.shader = Shader.Find("Custom/Piece");
                 }
